@@ -21,7 +21,7 @@ namespace FirmWare
             string strData = string.Empty;
             try
             {
-                FileStream fileStream = new FileStream(fileName, FileMode.Open);
+                using FileStream fileStream = new FileStream(fileName, FileMode.Open);
 
                 byte[] buffer = new byte[fileStream.Length];
                 fileStream.Read(buffer, 0, (int)fileStream.Length);
@@ -43,7 +43,7 @@ namespace FirmWare
             string strData = string.Empty;
             try
             {
-                FileStream fileStream = new FileStream(fileName, FileMode.Open);
+                using FileStream fileStream = new FileStream(fileName, FileMode.Open);
                 StreamReader sr = new StreamReader(fileStream);
 
                 strData = sr.ReadToEnd();
@@ -121,9 +121,11 @@ namespace FirmWare
                 fileName = args[0];
                 upgradeVersion = args[1];
                 verGentFile_path = args[2];
-                if (!int.TryParse(args[3], out perFramSize))
+                // The frame must hold the 36 header bytes, or the header and frame count can't be made.
+                if (!int.TryParse(args[3], out perFramSize) || perFramSize < 36)
                 {
                     Console.WriteLine("帧参数出错");
+                    return;
                 }
                 if (perFramSize > 1024)
                 {
@@ -147,6 +149,10 @@ namespace FirmWare
 
             originalFile.fileSize = 0;
             originalFile.fileData = ReadFile(fileName, ref originalFile.fileSize);
+            if (originalFile.fileData == null)
+            {
+                return;
+            }
 
             //step1 : calc normal sum
             if (originalFile.fileData != null && originalFile.fileSize > 0)
@@ -164,7 +170,7 @@ namespace FirmWare
             byte[] fileData = new byte[originalFile.fileSize + perFramSize];                   //增加了一帧头数据
             Array.Clear(fileData, 0, fileData.Length);
 
-            FileStream fs = new FileStream(verGentFile_path, FileMode.Create);
+            using FileStream fs = new FileStream(verGentFile_path, FileMode.Create);
 
             byte[] versionArry = System.Text.Encoding.Default.GetBytes(upgradeVersion);
 

@@ -72,7 +72,13 @@ namespace FirmWare.Tests
             Assert.Contains("firmware.exe", Run(input, "V1", output, "64"));
             Assert.False(File.Exists(output));
 
+            Assert.Contains("帧参数出错", Run(input, "V1", output, "10", "1"));
+            Assert.False(File.Exists(output));
+
             Assert.Contains("帧大小必须是64的整数倍", Run(input, "V1", output, "100", "1"));
+            Assert.Equal(110, File.ReadAllBytes(output).Length);
+
+            Assert.Contains("FileNotFoundException", Run(Path.Combine(folder, "none.bin"), "V1", output, "64", "1"));
             Assert.Equal(110, File.ReadAllBytes(output).Length);
         }
     }
