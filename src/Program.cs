@@ -18,7 +18,6 @@ namespace FirmWare
         /// </summary>
         private static byte[] ReadFile(string fileName, ref int filelength)
         {
-            string strData = string.Empty;
             try
             {
                 using FileStream fileStream = new FileStream(fileName, FileMode.Open);
