@@ -111,7 +111,7 @@ namespace FirmWare
         {
             OriginalFileInfor originalFile = new OriginalFileInfor();
             string fileName = "project.bin";
-            string upgradeVersion, verGentFile_path;//生成文件路径
+            string upgradeVersion, outputFilePath;//生成文件路径
             int perFramSize = 512, fileType = 0;                  //frame size must be multiple of 64(定义每一帧大小)
             // Five arguments are needed: source file, version text, output path, frame size and
             // firmware type.
@@ -119,7 +119,7 @@ namespace FirmWare
             {
                 fileName = args[0];
                 upgradeVersion = args[1];
-                verGentFile_path = args[2];
+                outputFilePath = args[2];
                 // The frame must hold the 36 header bytes, or the header and frame count can't be made.
                 if (!int.TryParse(args[3], out perFramSize) || perFramSize < 36)
                 {
@@ -169,7 +169,7 @@ namespace FirmWare
             byte[] fileData = new byte[originalFile.fileSize + perFramSize];                   //增加了一帧头数据
             Array.Clear(fileData, 0, fileData.Length);
 
-            using FileStream fs = new FileStream(verGentFile_path, FileMode.Create);
+            using FileStream fs = new FileStream(outputFilePath, FileMode.Create);
 
             byte[] versionArry = System.Text.Encoding.Default.GetBytes(upgradeVersion);
 
