@@ -217,15 +217,15 @@ namespace FirmWare
             
             // Rounds up, so a partial last frame still counts: 1300 bytes at 512 per frame gives 2
             // full frames plus 276 bytes, so 3. The cast keeps only the low 16 bits of the count.
-            ushort per_frame_num = (ushort)(originalFile.fileSize / perFramSize);
+            ushort frameCount = (ushort)(originalFile.fileSize / perFramSize);
 
             if((originalFile.fileSize % perFramSize)>0)
             {
-                per_frame_num++;
+                frameCount++;
             }
 
-            fileData[cnt++] = ((byte)(per_frame_num >> 8));
-            fileData[cnt++] = ((byte)(per_frame_num));
+            fileData[cnt++] = ((byte)(frameCount >> 8));
+            fileData[cnt++] = ((byte)(frameCount));
 
             //step3: copy original file!
             Array.Copy(originalFile.fileData, 0, fileData,  perFramSize, originalFile.fileSize);
