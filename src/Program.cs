@@ -175,8 +175,6 @@ namespace FirmWare
 
             int cnt = 0;
 
-            Array.Clear(fileData, 0, fileData.Length);
-
             // The marker 0x55 0xaa takes offsets 0 and 1.
             fileData[cnt++] = 0x55;
             fileData[cnt++] = 0xaa;
